@@ -15,8 +15,9 @@ internal static partial class UiSmoke
         string directory = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "GallaLix-ui-smoke");
         Directory.CreateDirectory(directory);
         // A fresh file name on every run means no rows or pending changes carry over from an
-        // earlier run.
-        using var store = new LocalStore(Path.Combine(directory, Guid.NewGuid().ToString() + ".db"));
+        // earlier run. The script below runs after Run returns, so the store stays open until the
+        // app shuts down.
+        var store = new LocalStore(Path.Combine(directory, Guid.NewGuid().ToString() + ".db"));
         var project = new ProjectInfo(Guid.NewGuid(), "Pilotni projekt · vzorčni podatki", "PILOT");
         store.SetProjects([project]);
         // Fifty entries, three per day: i / 3 gives days 1 to 17, and i % 3 rotates the same
