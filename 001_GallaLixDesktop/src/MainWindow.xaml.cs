@@ -145,7 +145,13 @@ public partial class MainWindow : Window
     }
 
     private void EntriesGrid_BeginningEdit(object? sender, DataGridBeginningEditEventArgs e) => editing = true;
-    private void EntriesGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e) => editing = false;
+    private void EntriesGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
+    {
+        editing = false;
+        // The grid's cell bindings would wait for the row commit; a committed cell is saved at once,
+        // one undo step per cell.
+        if (e.EditAction == DataGridEditAction.Commit) (e.EditingElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+    }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e) => e.Handled = HandleShortcut(e.Key, Keyboard.Modifiers, EntriesGrid.IsKeyboardFocusWithin);
 }
