@@ -85,7 +85,7 @@ public partial class MainWindow : Window
                 if (selected is not null) clipboard.Write(selected.Values());
                 return true;
             case (Key.V, ModifierKeys.Control):
-                if (CanEdit) Run(() => { var id = Guid.NewGuid(); engine.Save(project, id, clipboard.Read()); return id; });
+                if (CanEdit) Run(() => Insert(clipboard.Read()));
                 return true;
             case (Key.Z, ModifierKeys.Control):
                 Run(() => engine.Undo(project));
@@ -114,7 +114,15 @@ public partial class MainWindow : Window
     private void Add_Click(object sender, RoutedEventArgs e)
     {
         if (CanEdit && project != Guid.Empty)
-            Run(() => { var id = Guid.NewGuid(); engine.Save(project, id, new(DateOnly.FromDateTime(DateTime.Today), "", "", 0, 0, "")); return id; });
+            Run(() => Insert(new(DateOnly.FromDateTime(DateTime.Today), "", "", 0, 0, "")));
+    }
+
+    /// <summary>Saves the values as a new row; the caller selects it by the returned id.</summary>
+    private Guid? Insert(EntryValues values)
+    {
+        var id = Guid.NewGuid();
+        engine.Save(project, id, values);
+        return id;
     }
 
     private void Undo_Click(object sender, RoutedEventArgs e) => Run(() => engine.Undo(project));
