@@ -102,7 +102,7 @@ public sealed class LocalStore : IDisposable
     public int PendingCount { get { lock (gate) return Convert.ToInt32(Scalar("SELECT count(*) FROM rows WHERE draft IS NOT NULL")); } }
     public void Save(Guid project, Guid id, EntryValues values, bool deleted = false, long? expectedVersion = null)
         => Edit(project, id, new(values, deleted), expectedVersion: expectedVersion);
-    internal EntryEdit Edit(Guid project, Guid id, EntryState after,
+    internal EntryEdit? Edit(Guid project, Guid id, EntryState after,
         EntryState? expectedState = null, long? expectedVersion = null)
     {
         var (values, deleted) = after;
@@ -140,11 +140,10 @@ public sealed class LocalStore : IDisposable
             // does not exist here. The method then returns null.
             if (visible == after || (visible == null && deleted)) return;
             edit = new(project, id, visible ?? new(values, true), after);
-            var row = server;
             // A brand-new, unsent row that is deleted again leaves no trace at all.
-            if (deleted && row == null && Scalar("SELECT id FROM outbox WHERE id=@id", ("@id", id.ToString())) == null)
+            if (deleted && server == null && Scalar("SELECT id FROM outbox WHERE id=@id", ("@id", id.ToString())) == null)
             { Exec("DELETE FROM rows WHERE id=@id", ("@id", id.ToString())); return; }
-            var baseVersion = expectedVersion ?? row?.Version ?? 0L;
+            var baseVersion = expectedVersion ?? server?.Version ?? 0L;
             Exec("""
             INSERT INTO rows(id,project,draft,base_version,generation,deleted) VALUES(@id,@p,@d,@v,1,@del)
             ON CONFLICT(id) DO UPDATE SET draft=excluded.draft,
@@ -153,7 +152,7 @@ public sealed class LocalStore : IDisposable
             """, ("@id", id.ToString()), ("@p", project.ToString()), ("@d", Pack(values)),
             ("@v", baseVersion), ("@del", deleted));
         });
-        return edit!;
+        return edit;
     }
     public PendingChange? Next()
     {
