@@ -127,13 +127,13 @@ internal static partial class UiSmoke
                 if (window.Rows.Count != countBeforePaste + 2) throw new Exception("Ctrl+Shift+Z failed.");
                 // Undo restores identity, position and body instead of appending.
                 window.HandleShortcut(Key.Z, ModifierKeys.Control, true);
-                var originalSixth = window.Rows[10];
-                window.EntriesGrid.SelectedItem = originalSixth;
+                var originalEleventh = window.Rows[10];
+                window.EntriesGrid.SelectedItem = originalEleventh;
                 window.HandleShortcut(Key.Delete, ModifierKeys.None, true);
                 window.HandleShortcut(Key.Z, ModifierKeys.Control, true);
                 // Index 10 is taken before the delete; after undo, the same Id must be back at
                 // that index rather than appended at the end.
-                if (window.Rows[10].Id != originalSixth.Id) throw new Exception("Undo did not restore the row to its original position.");
+                if (window.Rows[10].Id != originalEleventh.Id) throw new Exception("Undo did not restore the row to its original position.");
                 // The add button appears below the last row and adds a new row.
                 window.EntriesGrid.ScrollIntoView(window.Rows[^1]);
                 window.UpdateLayout();
@@ -236,7 +236,7 @@ internal static partial class UiSmoke
     /// </summary>
     private sealed class TestClipboard : IRowClipboard
     {
-        private IDataObject data;
+        private IDataObject? data;
         public int Writes { get; private set; }
         public void Write(EntryValues values) { data = RowClipboard.Encode(values); Writes++; }
         /// <summary>
